@@ -32,6 +32,7 @@ public sealed class MainForm : Form
     private readonly ContextMenuStrip _trayMenu = new();
 
     private Icon? _applicationIcon;
+    private ToolStripItem? _trayExitItem;
     private bool _allowExit;
     private List<GatewayConfig> _gateways = [];
 
@@ -70,7 +71,7 @@ public sealed class MainForm : Form
 
         _trayMenu.Items.Add("Открыть", null, (_, _) => RestoreFromTray());
         _trayMenu.Items.Add(new ToolStripSeparator());
-        _trayMenu.Items.Add("Отключить", null, (_, _) => ExitApplication());
+        _trayExitItem = _trayMenu.Items.Add("Отключить", null, (_, _) => ExitApplication());
 
         _trayIcon.Text = "RustDesk Conf.chg";
         _trayIcon.ContextMenuStrip = _trayMenu;
@@ -452,6 +453,7 @@ public sealed class MainForm : Form
         _executeButton.Enabled = !busy;
         _minimizeButton.Enabled = !busy;
         _exitButton.Enabled = !busy;
+        _trayExitItem!.Enabled = !busy;
         _progressBar.Visible = busy;
         _progressBar.Style = busy ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -20,8 +21,10 @@ public sealed class MainFormTests : IDisposable
 
     public void Dispose()
     {
+        TestEnvironment.StopRustDesk();
         File.Delete(_connectPath);
         File.Delete(TestEnvironment.TomlPath);
+        File.Delete(TestEnvironment.TomlPath + ".backup");
     }
 
     [Fact]
@@ -49,5 +52,33 @@ public sealed class MainFormTests : IDisposable
         form.Show();
         TestEnvironment.Find<Button>(form, button => button.Text == "Отключить").PerformClick();
         Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void ApplyKeepsTheTrayExitClosedUntilItEnds()
+    {
+        using var form = new MainForm();
+        form.Show();
+        var trayMenu = (ContextMenuStrip)typeof(MainForm).GetField("_trayMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        var trayExit = trayMenu.Items.Cast<ToolStripItem>().Single(item => item.Text == "Отключить");
+        var status = TestEnvironment.Find<Label>(form, label => label.Text.StartsWith("Текущий сервер"));
+
+        // Answers the confirmation and the result message as soon as each is shown.
+        using var timer = new Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                open.Controls.OfType<Button>().FirstOrDefault(button => button.Text is "Yes" or "OK")?.PerformClick();
+        };
+        timer.Start();
+
+        TestEnvironment.Find<Button>(form, button => button.Text == "Применить").PerformClick();
+        Assert.False(trayExit.Enabled);
+
+        while (status.Text == "Применение конфигурации...")
+            Application.DoEvents();
+
+        Assert.Equal("Текущий сервер: office.example", status.Text);
+        Assert.True(trayExit.Enabled);
     }
 }
