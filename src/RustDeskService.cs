@@ -112,7 +112,7 @@ public sealed class RustDeskService
                 UseShellExecute = true
             };
 
-            Process.Start(processInfo);
+            Process.Start(processInfo)?.Dispose();
 
             AppLogger.Write($"Profile applied: {config.Name}; " +
                             $"rendezvous: {config.RendezvousServer}");
@@ -170,8 +170,8 @@ public sealed class RustDeskService
     }
 
     /// <summary>
-    /// The comparison is ordinal against the untrimmed profile values, while replacements write
-    /// trimmed ones, so surrounding spaces fail verification.
+    /// The comparison is ordinal against the trimmed profile values, as the replacements write
+    /// them.
     /// </summary>
     private static void ValidateWrittenContent(string content, GatewayConfig config)
     {
@@ -181,19 +181,19 @@ public sealed class RustDeskService
         var api = ExtractTomlOption(content, "api-server");
         var key = ExtractTomlOption(content, "key");
 
-        if (!string.Equals(rendezvous, config.RendezvousServer, StringComparison.Ordinal))
+        if (!string.Equals(rendezvous, config.RendezvousServer.Trim(), StringComparison.Ordinal))
             throw new InvalidOperationException("Verification failed: rendezvous_server was not written.");
 
-        if (!string.Equals(compatibilityRendezvous, config.RendezvousServer, StringComparison.Ordinal))
+        if (!string.Equals(compatibilityRendezvous, config.RendezvousServer.Trim(), StringComparison.Ordinal))
             throw new InvalidOperationException("Verification failed: custom-rendezvous-server was not written.");
 
-        if (!string.Equals(relay, config.RelayServer, StringComparison.Ordinal))
+        if (!string.Equals(relay, config.RelayServer.Trim(), StringComparison.Ordinal))
             throw new InvalidOperationException("Verification failed: relay-server was not written.");
 
-        if (!string.Equals(api, config.ApiServer, StringComparison.Ordinal))
+        if (!string.Equals(api, config.ApiServer.Trim(), StringComparison.Ordinal))
             throw new InvalidOperationException("Verification failed: api-server was not written.");
 
-        if (!string.Equals(key, config.Key, StringComparison.Ordinal))
+        if (!string.Equals(key, config.Key.Trim(), StringComparison.Ordinal))
             throw new InvalidOperationException("Verification failed: key was not written.");
     }
 

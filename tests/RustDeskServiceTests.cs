@@ -34,7 +34,10 @@ public sealed class RustDeskServiceTests : IDisposable
         File.WriteAllText(_tomlPath, old);
         using var running = Process.Start(Path.Combine(TestEnvironment.StubsFolder, "RustDesk.exe"))!;
 
-        var message = await new RustDeskService().ApplyAsync(Backup);
+        // Surrounding spaces are trimmed from what is written and verified.
+        var padded = Backup.Clone();
+        padded.ApiServer = " https://api.example ";
+        var message = await new RustDeskService().ApplyAsync(padded);
 
         Assert.Equal("Profile \"Backup\" was applied successfully.", message);
         Assert.True(running.HasExited);
@@ -76,13 +79,6 @@ public sealed class RustDeskServiceTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApplyAsync(empty));
         Assert.Equal("RustDesk public key is empty.", error.Message);
         Assert.False(File.Exists(_tomlPath + ".backup"));
-
-        // A value with surrounding spaces is written trimmed and then fails verification.
-        var padded = Backup.Clone();
-        padded.ApiServer = " https://api.example ";
-        error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApplyAsync(padded));
-        Assert.Equal("Verification failed: api-server was not written.", error.Message);
         Assert.Equal(old, File.ReadAllText(_tomlPath));
-        Assert.Contains("ERROR: Verification failed", File.ReadAllText(AppLogger.LogPath));
     }
 }
