@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -59,12 +61,17 @@ public sealed class MainFormTests : IDisposable
     {
         using var form = new MainForm();
         form.Show();
+        // As under Application.Run, the code after ApplyAsync's await runs on this thread. Mono's
+        // controls would otherwise put in a context that posts to the first thread that made one.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var context = new LoopContext();
+        SynchronizationContext.SetSynchronizationContext(context);
         var trayMenu = (ContextMenuStrip)typeof(MainForm).GetField("_trayMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
         var trayExit = trayMenu.Items.Cast<ToolStripItem>().Single(item => item.Text == "Отключить");
         var status = TestEnvironment.Find<Label>(form, label => label.Text.StartsWith("Текущий сервер"));
 
         // Answers the confirmation and the result message as soon as each is shown.
-        using var timer = new Timer { Interval = 200 };
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
         timer.Tick += (_, _) =>
         {
             foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
@@ -76,9 +83,26 @@ public sealed class MainFormTests : IDisposable
         Assert.False(trayExit.Enabled);
 
         while (status.Text == "Применение конфигурации...")
-            Application.DoEvents();
+            context.RunNext();
 
         Assert.Equal("Текущий сервер: office.example", status.Text);
         Assert.True(trayExit.Enabled);
+    }
+
+    /// <summary>
+    /// Holds what the awaits post until the test runs it on this thread, as the message loop of
+    /// Application.Run would.
+    /// </summary>
+    private sealed class LoopContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<Action> _posted = [];
+
+        public override void Post(SendOrPostCallback callback, object? state) => _posted.Add(() => callback(state));
+
+        public void RunNext()
+        {
+            if (_posted.TryTake(out var action, 1000))
+                action();
+        }
     }
 }
