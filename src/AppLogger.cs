@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 namespace RustDeskConfChg;
 
@@ -40,7 +41,7 @@ public static class AppLogger
                 text +
                 Environment.NewLine;
 
-            File.AppendAllText(LogPath, line, new System.Text.UTF8Encoding(false));
+            File.AppendAllText(LogPath, line, new UTF8Encoding(false));
         }
         catch
         {
