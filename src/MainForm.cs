@@ -23,7 +23,7 @@ public sealed class MainForm : Form
     private readonly ListBox _gatewayList = new();
     private readonly Button _refreshButton = new();
     private readonly Button _settingsButton = new();
-    private readonly Button _executeButton = new();
+    private readonly Button _applyButton = new();
     private readonly Button _minimizeButton = new();
     private readonly Button _exitButton = new();
     private readonly Label _statusLabel = new();
@@ -256,13 +256,13 @@ public sealed class MainForm : Form
         _settingsButton.Size = new Size(75, 30);
         _settingsButton.Click += SettingsButtonClick;
 
-        _executeButton.Text = "Применить";
-        _executeButton.Location = new Point(179, 280);
-        _executeButton.Size = new Size(65, 30);
-        _executeButton.BackColor = Color.FromArgb(0, 150, 96);
-        _executeButton.ForeColor = Color.White;
-        _executeButton.FlatStyle = FlatStyle.Flat;
-        _executeButton.Click += ExecuteButtonClick;
+        _applyButton.Text = "Применить";
+        _applyButton.Location = new Point(179, 280);
+        _applyButton.Size = new Size(65, 30);
+        _applyButton.BackColor = Color.FromArgb(0, 150, 96);
+        _applyButton.ForeColor = Color.White;
+        _applyButton.FlatStyle = FlatStyle.Flat;
+        _applyButton.Click += ApplyButtonClick;
 
         _minimizeButton.Text = "Свернуть";
         _minimizeButton.Location = new Point(250, 280);
@@ -293,7 +293,7 @@ public sealed class MainForm : Form
             _statusLabel,
             _refreshButton,
             _settingsButton,
-            _executeButton,
+            _applyButton,
             _minimizeButton,
             _exitButton,
             _progressBar
@@ -364,7 +364,7 @@ public sealed class MainForm : Form
     private void UpdateButtons()
     {
         // Apply is enabled only while a profile is selected.
-        _executeButton.Enabled = _gatewayList.SelectedItem is GatewayConfig;
+        _applyButton.Enabled = _gatewayList.SelectedItem is GatewayConfig;
     }
 
     private void SettingsButtonClick(object? sender, EventArgs eventArgs)
@@ -379,7 +379,7 @@ public sealed class MainForm : Form
         }
     }
 
-    private async void ExecuteButtonClick(object? sender, EventArgs eventArgs)
+    private async void ApplyButtonClick(object? sender, EventArgs eventArgs)
     {
         // This guards against a click that arrives with no selection. The handler is async void,
         // so all its exceptions must be caught inside it.
@@ -450,7 +450,7 @@ public sealed class MainForm : Form
         _gatewayList.Enabled = !busy;
         _refreshButton.Enabled = !busy;
         _settingsButton.Enabled = !busy;
-        _executeButton.Enabled = !busy;
+        _applyButton.Enabled = !busy;
         _minimizeButton.Enabled = !busy;
         _exitButton.Enabled = !busy;
         _trayExitItem!.Enabled = !busy;
