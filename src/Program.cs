@@ -30,9 +30,9 @@ internal static class Program
     {
         try
         {
+            // Both files are read beside the executable, not from the user profile.
             var baseDirectory = AppContext.BaseDirectory;
             var gatewayPath = Path.Combine(baseDirectory, "connect.ini");
-            // Both files are read beside the executable, not from the user profile.
             var settingsPath = Path.Combine(baseDirectory, "schedule.ini");
 
             var settingsRepository = new AutoReturnSettingsRepository(settingsPath);
